@@ -10,7 +10,6 @@ using Ixdalin.Ace.Api.Configuration;
 using Ixdalin.Ace.Api.Infrastructure.AutoMapper;
 using Ixdalin.Ace.Api.Infrastructure.AutofacModules;
 using Ixdalin.Ace.Api.Services.Loggifier;
-using Ixdalin.Ace.Api.Services.Notification;
 using Ixdalin.Ace.Authorization.Client;
 using Ixdalin.Ace.Hosting.Configuration;
 using Ixdalin.Ace.Hosting.Common;

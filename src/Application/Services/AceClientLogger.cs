@@ -15,12 +15,9 @@ namespace Ixdalin.Ace.Api.Application.Services
             _logger = logger;
         }
 
-        /// <summary>
-        /// Critical messages are logged at Error level, not Critical.
-        /// </summary>
         public void LogCritical(string message, params object[] args)
         {
-            _logger.LogError(message, args);
+            _logger.LogCritical(message, args);
         }
 
         public void LogDebug(string message, params object[] args)

@@ -11,6 +11,7 @@ using MassTransit;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using IHostingEnvironment = Microsoft.AspNetCore.Hosting.IHostingEnvironment;
 using Ixdalin.Ace.Api.Extensions;
 using Ixdalin.MessageBroker.Integration;
 

@@ -25,7 +25,7 @@ namespace Ixdalin.Ace.Api.Application.Services.Loggifier
 
         public BasicClient(ILogger<BasicClient> logger, string clientName, Action<AceEvent> messageAction,
             Action onAlive, Action onStop,
-            Action onTerminate, Action<string> badMessageAction)
+            Action onTerminate, Action<string> badMessageAction = null)
         {
             // A null or empty name is rejected with ArgumentNullException, even when the name is
             // empty.
