@@ -62,8 +62,10 @@ namespace Ixdalin.Ace.Api
 
     public virtual void ConfigureAceApi(IServiceCollection services)
     {
-      services.AddHostedService<MessageBrokerService>();
+      // The web host stops its services in this order, so the processor says goodbye before the
+      // bus stops.
       services.AddHostedService<LoggifierEventProcessor>();
+      services.AddHostedService<MessageBrokerService>();
     }
 
     // ConfigureContainer is where you can register things directly
