@@ -26,6 +26,8 @@ namespace Ixdalin.Ace.Api.Tests
                 });
                 config.ReceiveEndpoint(endpoint =>
                 {
+                    // One message at a time, so they are kept in the order they were published.
+                    endpoint.PrefetchCount = 1;
                     Keep<LoggifierPublisherConnected>(endpoint);
                     Keep<LoggifierPublisherDisconnected>(endpoint);
                     Keep<AcsEvent>(endpoint);

@@ -510,11 +510,11 @@ namespace Ixdalin.Ace.Api.Services.Loggifier
             }
         }
 
-        private Task<Api.Models.Events.AcsEvent> TransformAsync(AceEvent aceEvent)
+        private async Task<Api.Models.Events.AcsEvent> TransformAsync(AceEvent aceEvent)
         {
             try
             {
-                return _eventAdapter.TransformAsync(aceEvent);
+                return await _eventAdapter.TransformAsync(aceEvent);
             }
             catch (Exception x)
             {

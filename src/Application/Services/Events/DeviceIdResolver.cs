@@ -92,9 +92,7 @@ namespace Ixdalin.Ace.Api.Application.Services.Events
                 return info;
             }
             
-            // The query always asks for the fixed ID, not deviceId. On a cache miss the result is
-            // cached under the queried record's ID, so the same deviceId misses again next time.
-            var deviceQuery = new AceDeviceQuery {DeviceId = "FF00003300000001"}; // Query default division if device or division not present on event
+            var deviceQuery = new AceDeviceQuery {DeviceId = deviceId};
             var device = (await _deviceQueries.QueryAsync(deviceQuery)).Records?.FirstOrDefault();            
             return device != null ? UpdateCache(new DeviceInfo(device.Id, device.DivisionId)) : new DeviceInfo(deviceId, "FF0000D300000002");
         }
