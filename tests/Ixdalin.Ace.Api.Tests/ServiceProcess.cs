@@ -127,7 +127,7 @@ namespace Ixdalin.Ace.Api.Tests
             }
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
