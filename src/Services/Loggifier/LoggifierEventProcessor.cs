@@ -49,6 +49,11 @@ namespace Ixdalin.Ace.Api.Services.Loggifier
         private long _lastOffset;
 
         private bool _streamPaused = true;
+        /// <summary>
+        /// Set when an event fails to queue, until the stream is resumed: the events delivered
+        /// before the pause takes effect are dropped too, so that they are replayed in order.
+        /// </summary>
+        private volatile bool _queueFull;
         private IEventStream _eventStream;
         private CancellationTokenSource _receiveCts;
 
@@ -254,6 +259,7 @@ namespace Ixdalin.Ace.Api.Services.Loggifier
                 // meaning no stored position. Example: last 41 gives start 42.
                 var startOffset = lastOffset != -1 ? lastOffset + 1 : -1;
 
+                _queueFull = false;
                 _eventStream.Start(startOffset);
                 _streamPaused = false;
             }
@@ -277,6 +283,11 @@ namespace Ixdalin.Ace.Api.Services.Loggifier
         {
             _logger.LogDebug("OnEvent: LogNo={LogNo}, EventTypeId={EventType}", aceEvent.LogNumber, aceEvent.MessageId);
 
+            if (_queueFull)
+            {
+                return;
+            }
+
             // Waits up to 500 ms for space in the queue. On success the resume position becomes
             // LogNumber - 1, so a restart will replay this event until it is published. Example:
             // event 42 sets the position to 41, and the next Start begins at 42.
@@ -291,6 +302,7 @@ namespace Ixdalin.Ace.Api.Services.Loggifier
                 // The pause runs on another task, because stopping the stream from inside its own
                 // callback could deadlock or re-enter. The event that failed to queue is not
                 // stored and must be replayed after the resume.
+                _queueFull = true;
                 Task.Run(() => PauseLoggifierStream());
             }
         }
