@@ -20,6 +20,7 @@ namespace Ixdalin.Ace.Api.Tests
             Assert.True(service.WaitForOutput("Running as process.", TimeSpan.FromSeconds(5)), service.Output);
             Assert.NotNull(hello);
             Assert.Equal(-1, hello.StartOffset);
+            Assert.True(service.WaitForOutput("Starting from log number 0", TimeSpan.FromSeconds(10)), service.Output);
             Assert.True(service.Stop() == 0, service.Output);
         }
     }
