@@ -200,8 +200,9 @@ namespace Ixdalin.MessageBroker.Integration.Services
             {
                 await _starting;
             }
-            catch (OperationCanceledException)
+            catch (Exception)
             {
+                // A start still retrying when the stop comes ends with its last failure.
             }
 
             await _bus.StopAsync(cancellationToken);

@@ -11,7 +11,7 @@ namespace Ixdalin.Ace.Api.Tests
     {
         private readonly string _path = Path.Combine(Directory.CreateTempSubdirectory("offset-").FullName, "store", "offset.json");
 
-        private FileEventOffsetStore FileStore() => new FileEventOffsetStore(NullLogger<FileEventOffsetStore>.Instance, _path);
+        private FileEventOffsetStore FileStore(string path = null) => new FileEventOffsetStore(NullLogger<FileEventOffsetStore>.Instance, path ?? _path);
 
         [Theory]
         [InlineData(null)]
@@ -32,7 +32,9 @@ namespace Ixdalin.Ace.Api.Tests
         public void A_persisted_offset_is_read_back_by_the_next_store()
         {
             File.Delete(Path.Combine(AppContext.BaseDirectory, "registry.json"));
-            IEventOffsetStore[] stores = { FileStore(), new RegistryEventOffsetStore(NullLogger<RegistryEventOffsetStore>.Instance) };
+            // A bare file name is kept in the working folder.
+            var bareName = $"offset-{Guid.NewGuid()}.json";
+            IEventOffsetStore[] stores = { FileStore(), FileStore(bareName), new RegistryEventOffsetStore(NullLogger<RegistryEventOffsetStore>.Instance) };
 
             foreach (var store in stores)
             {
@@ -42,6 +44,8 @@ namespace Ixdalin.Ace.Api.Tests
             }
 
             Assert.Equal(41, FileStore().LastEventOffset);
+            Assert.Equal(41, FileStore(bareName).LastEventOffset);
+            File.Delete(bareName);
             Assert.Equal(41, new RegistryEventOffsetStore(NullLogger<RegistryEventOffsetStore>.Instance).LastEventOffset);
         }
     }

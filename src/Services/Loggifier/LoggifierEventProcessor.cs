@@ -99,8 +99,8 @@ namespace Ixdalin.Ace.Api.Services.Loggifier
 
         /// <summary>
         /// Returns at once and runs the startup loop in the background, so host startup is not
-        /// blocked while the broker is unavailable. Only LoggifierException is retried; any other
-        /// error ends the process with code -500.
+        /// blocked while the broker is unavailable. Only LoggifierException is retried; cancelling
+        /// the token ends the loop; any other error ends the process with code -500.
         /// </summary>
         public Task StartAsync(CancellationToken cancellationToken)
         {
@@ -139,7 +139,7 @@ namespace Ixdalin.Ace.Api.Services.Loggifier
                             await StopPublishing();
                             await Task.Delay(3000, cancellationToken);
                         }
-                        catch (Exception exception)
+                        catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
                         {
                             FatalExit(exception, "Error during start", 500);
                             throw;
@@ -156,8 +156,10 @@ namespace Ixdalin.Ace.Api.Services.Loggifier
             _logger.LogInformation("Stopping LoggifierEventProcessor...");
 
             // Set first, so that the publish loop's cancellation and the stream stop that follow
-            // are not handled as fatal errors and do not trigger a reconnect.
+            // are not handled as fatal errors and do not trigger a reconnect. A pending reconnect
+            // is cancelled, so it does not restart the stream after the stop.
             _stopping = true;
+            _reconnectCts?.Cancel();
 
             // Publishing stops before the stream is disposed with persistence, so the persisted
             // offset reflects the last event that was actually published.
@@ -192,7 +194,10 @@ namespace Ixdalin.Ace.Api.Services.Loggifier
                 var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 cancellationTokenSource.CancelAfter(_publishTimeout);
 
-                return publishTask.WithCancellation(cancellationTokenSource.Token);
+                var publishWithTimeout = publishTask.WithCancellation(cancellationTokenSource.Token);
+                // The linked source and its timer are released once the wait has ended.
+                publishWithTimeout.ContinueWith(_ => cancellationTokenSource.Dispose(), TaskScheduler.Default);
+                return publishWithTimeout;
             }
             catch (OperationCanceledException exception)
             {
@@ -227,11 +232,11 @@ namespace Ixdalin.Ace.Api.Services.Loggifier
 
         private void StartLoggifierStream()
         {
-            // Disposes any previous stream first, so only one stream delivers into the queue.
-            StopLoggifierStream(false);
-
             lock (_streamLock)
             {
+                // Disposes any previous stream first, so only one stream delivers into the queue.
+                // Under the lock, so the publish loop cannot resume the old or a missing stream.
+                StopLoggifierStream(false);
                 _receiveCts = new CancellationTokenSource();
                 _eventStream = _streamFactory.CreateEventStream(_clientId, OnEvent, OnStopped);
 
@@ -289,8 +294,8 @@ namespace Ixdalin.Ace.Api.Services.Loggifier
             }
 
             // Waits up to 500 ms for space in the queue. On success the resume position becomes
-            // LogNumber - 1, so a restart will replay this event until it is published. Example:
-            // event 42 sets the position to 41, and the next Start begins at 42.
+            // the event's offset, LogNumber - 1, so a resume continues after this event. Example:
+            // event 42 sets the position to 41, and the next Start(42) begins at log number 43.
             if (_eventsQueue.TryAdd(aceEvent, TimeSpan.FromMilliseconds(500)))
             {
                 Interlocked.Exchange(ref _lastOffset, aceEvent.LogNumber - 1);

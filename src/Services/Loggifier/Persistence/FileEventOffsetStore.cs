@@ -90,7 +90,8 @@ namespace Ixdalin.Ace.Api.Services.Loggifier.Persistence
         {
             try
             {
-                var directory = Path.GetDirectoryName(_path);
+                // The full path gives a bare file name its folder, the working folder.
+                var directory = Path.GetDirectoryName(Path.GetFullPath(_path));
                 // GetDirectoryName returns null for a root path. In that case the save is skipped
                 // and only logged.
                 if (directory == null)
