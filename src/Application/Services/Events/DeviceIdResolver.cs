@@ -34,8 +34,8 @@ namespace Ixdalin.Ace.Api.Application.Services.Events
                 return await GetDevice("FF00003300000001");
             }
 
-            var device = aceEvent.GetKeyValue("devices.id");
-            var divisionId = aceEvent.GetKeyValue("devices.clientid");
+            var device = aceEvent.GetKeyValue(EventConstants.DeviceIdField);
+            var divisionId = aceEvent.GetKeyValue(EventConstants.DeviceDivisionIdField);
 
             if (!string.IsNullOrEmpty(device))
             {                
@@ -51,7 +51,7 @@ namespace Ixdalin.Ace.Api.Application.Services.Events
                 return await GetDevice(device);
             }
 
-            var macDevice = aceEvent.GetKeyValue("macdevid");
+            var macDevice = aceEvent.GetKeyValue(EventConstants.MacDeviceIdField);
             if (!string.IsNullOrEmpty(macDevice))
             {
                 var info = await GetDevice(macDevice);
@@ -59,7 +59,7 @@ namespace Ixdalin.Ace.Api.Application.Services.Events
                 if (info != null) return info;
             }
 
-            var workstation = aceEvent.GetKeyValue("ws");
+            var workstation = aceEvent.GetKeyValue(EventConstants.WorkstationNameField);
             if (!string.IsNullOrEmpty(workstation))
             {
                 var ws = await GetWorkstationByName(workstation);
@@ -69,7 +69,7 @@ namespace Ixdalin.Ace.Api.Application.Services.Events
                 }
             }
 
-            var readerId = aceEvent.GetKeyValue("reader");
+            var readerId = aceEvent.GetKeyValue(EventConstants.PatrolReaderField);
             if (!string.IsNullOrEmpty(readerId))
             {
                 var readerDevice = await _patrolReaderQueries.GetDeviceAsync(readerId);
