@@ -46,8 +46,7 @@ namespace Ixdalin.Ace.Api.Application.Services.Events
             };
 
             var notificationProxy = new LoggifierNotificationProxy(_loggerFactory.CreateLogger<LoggifierNotificationProxy>(), options, _adapterFactory.Create());
-            var connection = new EventStream(_loggerFactory, clientId, notificationProxy, onEvent, onStopped);
-            return connection;
+            return new EventStream(_loggerFactory, clientId, notificationProxy, onEvent, onStopped);
         }
     }
 }
