@@ -42,7 +42,7 @@ namespace Ixdalin.Ace.Api.Consumers
             var version = assembly.GetName().Version.ToString();
             // The product version comes from the file's version resource, which can differ from
             // the assembly version.
-            var productVersion = FileVersionInfo.GetVersionInfo(assembly.Location);
+            var fileVersionInfo = FileVersionInfo.GetVersionInfo(assembly.Location);
             var fact = new VersionFact()
             {
                 Id = "AccessManagementSystemAce",
@@ -50,7 +50,7 @@ namespace Ixdalin.Ace.Api.Consumers
                 Description = "Provides services related to ACE Integration for Access Management System.",
                 IsApi = false,
                 Version = version,
-                ProductVersion = productVersion.ProductVersion
+                ProductVersion = fileVersionInfo.ProductVersion
             };
 
             return fact;
